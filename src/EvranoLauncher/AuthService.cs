@@ -254,7 +254,7 @@ namespace CyneRa
             }
         }
 
-        private static string ExtractJsonString(string json, string key)
+        internal static string ExtractJsonString(string json, string key)
         {
             if (string.IsNullOrEmpty(json) || string.IsNullOrEmpty(key)) return "";
             string pat = "\"" + key + "\"";
