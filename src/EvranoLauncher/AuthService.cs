@@ -1,4 +1,5 @@
 using System;
+using System.Configuration;
 using System.IO;
 using System.Net;
 using System.Security.Cryptography;
@@ -11,7 +12,7 @@ namespace CyneRa
     /// </summary>
     internal static class AuthService
     {
-        private const string AuthUrl = "https://game-portal.example/index.php?p=launcher-auth";
+        private static readonly string AuthUrl = ConfigurationManager.AppSettings["AuthUrl"] ?? "https://game-portal.example/index.php?p=launcher-auth";
 
         private static int _accountId;
         private static string _username;

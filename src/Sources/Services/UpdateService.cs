@@ -1,4 +1,5 @@
 using System;
+using System.Configuration;
 using System.Diagnostics;
 using System.Globalization;
 using System.IO;
@@ -15,8 +16,8 @@ namespace CyneRa
         static int _updateBusy;
         public delegate void UpdateProgressHandler(string status);
 
-        const string CheckUrl = "https://updates.example/index.php?p=maj&app=Awr-Launcher";
-        const string DirectBase = "https://updates.example/telechargements/exes/";
+        static readonly string CheckUrl = ConfigurationManager.AppSettings["UpdateCheckUrl"] ?? "https://updates.example/index.php?p=maj&app=Awr-Launcher";
+        static readonly string DirectBase = ConfigurationManager.AppSettings["UpdateDirectBase"] ?? "https://updates.example/telechargements/exes/";
 
         public static string LocalVersion
         {
