@@ -21,8 +21,6 @@ namespace CyneRa
         {
             Text = "Evrano-Launcher " + UpdateService.LocalVersion;
             ClientSize = new Size(380, 300);
-            FormBorderStyle = FormBorderStyle.FixedSingle;
-            MaximizeBox = false;
 
             AddLabel("Identifiant", 20);
             Place(_identifier, "", 120, 18, 230);
